@@ -64,15 +64,15 @@ public partial class ShellWindow : Window
 
         var catalog = new CatalogService(_http);
         var manifestSvc = new ManifestService(_http);
-        // Parts are 256 × 1024 = 262,144 bytes, with at most 10 running at once and up to 5
-        // retries.
-        var downloader = new HttpDownloader(_http, maxConcurrent: 10, partSizeBytes: 256 * 1024, maxRetries: 5);
+        // The read buffer is 256 × 1024 = 262,144 bytes, with at most 10 files running at once and
+        // up to 5 retries each.
+        var downloader = new HttpDownloader(_http, maxConcurrency: 10, bufferBytes: 256 * 1024, retryCount: 5);
         
         var homeVm = new HomeViewModel(_http);
         // The factory turns each catalogue entry into a GameViewModel, and all of them share the
         // same manifest service, downloader and toast service.
         _vm = new ShellViewModel(catalog, manifestSvc, homeVm,
-            itemFactory: g => new GameViewModel(g, manifestSvc, downloader, _toast));
+            gameVmFactory: g => new GameViewModel(g, manifestSvc, downloader, _toast));
         DataContext = _vm;
 
         Loaded += async (_, __) =>

@@ -12,7 +12,7 @@ public sealed class GameItemVm : VmBase
     /// <summary>
     /// A new item starts as not installed, with empty texts and no download in progress.
     /// </summary>
-    private GameStatusKind _statusKind = GameStatusKind.NotInstalled;
+    private GameStatusKind _statusKind = GameStatusKind.Neutral;
     private bool _isDownloading;
     private double _downloadPercent;
     private bool _canDelete;
