@@ -89,13 +89,14 @@ public partial class App : Application
             InstallPaths.EnsureStorageAndMigrate();
             using (var http = new System.Net.Http.HttpClient
             {
-                Timeout = TimeSpan.FromSeconds(120)
+                Timeout = TimeSpan.FromSeconds(LauncherSettings.HttpTimeoutSeconds)
             })
             {
                 var self = new SelfUpdateService(http);
                 var updated =
+                    LauncherSettings.SelfUpdateEnabled &&
                     await self.TryUpdateOnLaunchAsync(
-                        "https://patcher.example/launcher/latest.json",
+                        LauncherSettings.LatestLauncherUrl,
                         CancellationToken.None);
 
                 if (updated)

@@ -58,15 +58,16 @@ public partial class ShellWindow : Window
 
         _http = new HttpClient
         {
-            Timeout = TimeSpan.FromSeconds(120)
+            Timeout = TimeSpan.FromSeconds(LauncherSettings.HttpTimeoutSeconds)
         };
         _toast = new WindowsToastService();
 
         var catalog = new CatalogService(_http);
         var manifestSvc = new ManifestService(_http);
-        // The read buffer is 256 × 1024 = 262,144 bytes, with at most 10 files running at once and
+        // The read buffer and the number of files running at once come from LauncherSettings, with
         // up to 5 retries each.
-        var downloader = new HttpDownloader(_http, maxConcurrency: 10, bufferBytes: 256 * 1024, retryCount: 5);
+        var downloader = new HttpDownloader(_http, maxConcurrency: LauncherSettings.DownloadMaxConcurrency,
+            bufferBytes: LauncherSettings.DownloadBufferBytes, retryCount: 5);
         
         var homeVm = new HomeViewModel(_http);
         // The factory turns each catalogue entry into a GameViewModel, and all of them share the
@@ -83,7 +84,7 @@ public partial class ShellWindow : Window
                 // News loads only after the catalogue succeeds; an exception in either shows one
                 // message box and skips the rest.
                 await _vm.InitializeAsync(
-                    "https://patcher.example/catalog.json",
+                    LauncherSettings.CatalogUrl,
                     CancellationToken.None);
 
                 await homeVm.LoadNewsAsync(CancellationToken.None);

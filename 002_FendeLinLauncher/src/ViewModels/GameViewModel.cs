@@ -651,10 +651,13 @@ public sealed class GameViewModel : VmBase
                 {
                     return; // user paused/stopped
                 }
-                catch (Exception ex) when (IsTransient(ex) && attempt < maxAttempts)
+                catch (Exception ex) when (IsTransient(ex))
                 {
                     if (IsPaused)
                         return;
+
+                    if (attempt == maxAttempts)
+                        break;
 
                     // Keep progress bar exactly where it stopped.
                     TotalPercent = Math.Clamp(TotalPercent, 0, 99);
