@@ -1,0 +1,1 @@
+@echo Alpha is running.&pause

@@ -1,0 +1,1 @@
+@echo Alpha settings.&pause
