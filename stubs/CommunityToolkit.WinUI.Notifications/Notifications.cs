@@ -58,11 +58,6 @@ public sealed class ToastNotificationHistoryCompat
 {
     private readonly List<ToastNotification> _shown = new();
 
-    public IReadOnlyList<ToastNotification> Shown
-    {
-        get { lock (_shown) return _shown.ToList(); }
-    }
-
     internal void Add(ToastNotification toast)
     {
         lock (_shown) _shown.Add(toast);
