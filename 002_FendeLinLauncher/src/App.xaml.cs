@@ -5,7 +5,7 @@
  * window unless an update was applied. The connection itself is the signal, and no data is sent
  * over it.
  */
-using CommunityToolkit.WinUI.Notifications;
+using Microsoft.Toolkit.Uwp.Notifications;
 using FendeLin.Core.UpdateSelf;
 using FendeLin.Launcher.Audio;
 using FendeLin.Launcher.Services;

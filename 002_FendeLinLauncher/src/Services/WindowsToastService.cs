@@ -3,8 +3,8 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Runtime.Versioning;
-using CommunityToolkit.WinUI.Notifications;
-using ToastCrop = CommunityToolkit.WinUI.Notifications.ToastGenericAppLogoCrop;
+using Microsoft.Toolkit.Uwp.Notifications;
+using ToastCrop = Microsoft.Toolkit.Uwp.Notifications.ToastGenericAppLogoCrop;
 
 namespace FendeLin.Launcher.Services;
 
