@@ -69,12 +69,20 @@ namespace FendeLin.Core.Download
                 {
                     try
                     {
+                        long itemBytes = 0;
                         await RetryPolicy.ExecuteAsync(
-                            () => DownloadOneAsync(item, ct, delta =>
+                            () =>
                             {
-                                Interlocked.Add(ref bytesDone, delta);
-                                ReportStatus();
-                            }),
+                                // a retry starts the file again, so the failed attempt's bytes no longer count
+                                Interlocked.Add(ref bytesDone, -itemBytes);
+                                itemBytes = 0;
+                                return DownloadOneAsync(item, ct, delta =>
+                                {
+                                    itemBytes += delta;
+                                    Interlocked.Add(ref bytesDone, delta);
+                                    ReportStatus();
+                                });
+                            },
                             ct,
                             _retryCount,
                             300);
