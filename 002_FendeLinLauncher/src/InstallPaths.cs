@@ -58,7 +58,18 @@ public static class InstallPaths
             // An entry skipped here keeps the source folder non-empty, so the source is not
             // deleted.
             if (!Directory.Exists(dest))
-                Directory.Move(dir, dest);
+            {
+                try
+                {
+                    Directory.Move(dir, dest);
+                }
+                catch (IOException)
+                {
+                    // Another volume: copy, then remove the old folder only once the copy is whole.
+                    CopyDirectory(dir, dest);
+                    Directory.Delete(dir, recursive: true);
+                }
+            }
         }
 
         foreach (var file in Directory.EnumerateFiles(sourceRoot))
@@ -73,6 +84,18 @@ public static class InstallPaths
         // rimuove la cartella sorgente se rimasta vuota
         if (!Directory.EnumerateFileSystemEntries(sourceRoot).Any())
             Directory.Delete(sourceRoot);
+    }
+
+    private static void CopyDirectory(string source, string dest)
+    {
+        Directory.CreateDirectory(dest);
+
+        // File.Copy keeps each file's last-write time, which the patch plan compares.
+        foreach (var file in Directory.EnumerateFiles(source))
+            File.Copy(file, Path.Combine(dest, Path.GetFileName(file)));
+
+        foreach (var dir in Directory.EnumerateDirectories(source))
+            CopyDirectory(dir, Path.Combine(dest, Path.GetFileName(dir)));
     }
 
     public static string GameRoot(GameEntry g)

@@ -47,6 +47,32 @@ public class InstallPathsTests : IDisposable
     }
 
     [Fact]
+    public void EnsureStorageAndMigrate_MovesAFolderFromAnotherVolumeWithItsFileTimes()
+    {
+        // /dev/shm is a tmpfs of its own, so the old root lies on another volume than ProductRoot.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", "/dev/shm/" + _name);
+        var shmLegacy = Path.Combine("/dev/shm", _name, "FendeLin", "Games");
+        try
+        {
+            var file = Path.Combine(shmLegacy, _name + "-a", "data", "game.pak");
+            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+            File.WriteAllText(file, "moved");
+            File.SetLastWriteTimeUtc(file, DateTime.UnixEpoch.AddDays(1));
+
+            InstallPaths.EnsureStorageAndMigrate();
+
+            var moved = Path.Combine(InstallPaths.ProductRoot, _name + "-a", "data", "game.pak");
+            Assert.Equal("moved", File.ReadAllText(moved));
+            Assert.Equal(DateTime.UnixEpoch.AddDays(1), File.GetLastWriteTimeUtc(moved));
+            Assert.False(Directory.Exists(shmLegacy));
+        }
+        finally
+        {
+            Directory.Delete(Path.Combine("/dev/shm", _name), recursive: true);
+        }
+    }
+
+    [Fact]
     public void GameRoot_TakesInstallFolderElseIdWithInvalidCharactersReplaced()
     {
         Assert.Equal(Path.Combine(InstallPaths.GamesRoot, "alpha"),
