@@ -62,6 +62,7 @@ public sealed class GameViewModel : VmBase
     }
 
     private CancellationTokenSource? _opCts;
+    private Task _operation = Task.CompletedTask;
 
     private bool _isRetrying;
     private int _retrySecondsLeft;
@@ -332,12 +333,15 @@ public sealed class GameViewModel : VmBase
         // ▶️ NGA RESUME
         if (IsPaused)
         {
+            // the paused operation unwinds first, so two never overlap
+            PrimaryIsEnabled = false;
+            await _operation;
             IsPaused = false;
             ResetOperationUiState();
             Status = "Resuming...";
             await EvaluateStateAsync();
             if (InstallState != GameInstallState.Ready)
-                await InstallOrUpdateWithRetriesAsync();
+                await (_operation = InstallOrUpdateWithRetriesAsync());
             return;
         }
 
@@ -355,7 +359,7 @@ public sealed class GameViewModel : VmBase
             Status = "All instances closed. Starting update...";
         }
 
-        await InstallOrUpdateWithRetriesAsync();
+        await (_operation = InstallOrUpdateWithRetriesAsync());
     }
     private void KillAllGameInstances()
     {
@@ -647,9 +651,16 @@ public sealed class GameViewModel : VmBase
 
                     return; // success
                 }
-                catch (OperationCanceledException)
+                catch (OperationCanceledException) when (_opCts?.IsCancellationRequested != false)
                 {
-                    return; // user paused/stopped
+                    // user paused, or maintenance/soon stopped it: then show that state now
+                    if (!IsPaused)
+                    {
+                        var stopped = Status;
+                        await EvaluateStateAsync();
+                        Status = stopped;
+                    }
+                    return;
                 }
                 catch (Exception ex) when (IsTransient(ex))
                 {
@@ -692,6 +703,12 @@ public sealed class GameViewModel : VmBase
                     CatalogStatusKind = InstallState == GameInstallState.NeedsUpdate
                         ? GameStatusKind.Warning
                         : GameStatusKind.Neutral;
+                }
+                catch (Exception ex)
+                {
+                    await EvaluateStateAsync();
+                    Status = "Failed: " + ex.Message;
+                    return;
                 }
             }
 
