@@ -32,7 +32,7 @@ public partial class App : Application
 
     private ShellWindow? _main;
     private bool _startMinimized;
-    protected override void OnStartup(StartupEventArgs e)
+    protected override async void OnStartup(StartupEventArgs e)
     {
         // The match ignores case, so "--MINIMIZED" anywhere in the arguments also starts the
         // window hidden in the tray.
@@ -51,7 +51,7 @@ public partial class App : Application
 
         if (!createdNew)
         {
-            TrySendShowAsync();
+            await TrySendShowAsync();
             Shutdown();
             return;
         }

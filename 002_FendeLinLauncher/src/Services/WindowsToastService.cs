@@ -115,8 +115,11 @@ public sealed class WindowsToastService
                 response.EnsureSuccessStatusCode();
 
                 using var stream = response.Content.ReadAsStreamAsync().GetAwaiter().GetResult();
-                using var fs = File.Create(localPath);
-                stream.CopyTo(fs);
+                // written beside it first, so a broken download never stands at the cache path
+                var partPath = localPath + ".part";
+                using (var fs = File.Create(partPath))
+                    stream.CopyTo(fs);
+                File.Move(partPath, localPath, overwrite: true);
             }
 
             return new Uri(localPath);

@@ -374,22 +374,22 @@ public sealed class ShellViewModel : VmBase, IDisposable
                             x.Id.Equals(incoming.Id, StringComparison.OrdinalIgnoreCase));
                         if (item == null) continue;
 
-                        ApplyCatalogUpdate(item.Raw, incoming);
-
+                        // the entries and _vmById belong to the UI thread, so they are read and written there
                         await Application.Current.Dispatcher.InvokeAsync(() =>
                         {
+                            ApplyCatalogUpdate(item.Raw, incoming);
                             item.Name = item.Raw.Name;
                             item.Icon = item.Raw.Icon ?? "";
                         });
 
-                        if (_vmById.TryGetValue(item.Id, out var vm))
+                        await Application.Current.Dispatcher.InvokeAsync(async () =>
                         {
-                            await Application.Current.Dispatcher.InvokeAsync(async () =>
+                            if (_vmById.TryGetValue(item.Id, out var vm))
                             {
                                 await vm.OnCatalogRefreshedAsync();
                                 SyncItemFromVm(item, vm);
-                            });
-                        }
+                            }
+                        });
                     }
                 }
                 catch (OperationCanceledException) { }
