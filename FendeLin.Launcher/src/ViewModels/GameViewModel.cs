@@ -365,11 +365,11 @@ public sealed class GameViewModel : VmBase
     {
         try
         {
-            var name = System.IO.Path.GetFileNameWithoutExtension(Game.LaunchExe);
+            var name = Path.GetFileNameWithoutExtension(Game.LaunchExe);
             if (string.IsNullOrWhiteSpace(name))
                 return;
 
-            var procs = System.Diagnostics.Process.GetProcessesByName(name);
+            var procs = Process.GetProcessesByName(name);
 
             foreach (var p in procs)
             {
@@ -469,7 +469,7 @@ public sealed class GameViewModel : VmBase
             return;
         }
 
-        System.Collections.Generic.IReadOnlyList<ManifestLine> manifestLines;
+        IReadOnlyList<ManifestLine> manifestLines;
         try
         {
             manifestLines = await _manifest.LoadAsync(Game.ManifestUrl, CancellationToken.None);
@@ -818,7 +818,7 @@ public sealed class GameViewModel : VmBase
     {
         try
         {
-            var exeName = System.IO.Path.GetFileNameWithoutExtension(Game.LaunchExe);
+            var exeName = Path.GetFileNameWithoutExtension(Game.LaunchExe);
             if (string.IsNullOrWhiteSpace(exeName))
                 return false;
 
@@ -897,7 +897,7 @@ public sealed class GameViewModel : VmBase
             Process.Start(psi);
             Status = "Config opened.";
         }
-        catch (System.ComponentModel.Win32Exception ex)
+        catch (Win32Exception ex)
         {
             // 1223 = ERROR_CANCELLED (user clicked "No" on UAC prompt)
             if (ex.NativeErrorCode == 1223)
