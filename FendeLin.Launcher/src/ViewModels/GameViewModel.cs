@@ -78,7 +78,7 @@ public sealed class GameViewModel : VmBase
         get => _retrySecondsLeft;
         private set { _retrySecondsLeft = value; On(nameof(RetrySecondsLeft)); On(nameof(PrimaryDisplayText)); }
     }
-    private const int MaxOperationRetries = 5;
+    private const int MaxOperationAttempts = 5; // 1 initial + 4 retries
     private const int RetryCountdownSeconds = 5;
     private string _busyLabel = "";
     public string BusyLabel
@@ -613,10 +613,9 @@ public sealed class GameViewModel : VmBase
         IsPaused = false;
         _playReadySoundOnNextReady = true; // after Install/Update OK, Evaluate plays the ready sound (Start flow unchanged)
 
-        var mode = (InstallState == GameInstallState.NeedsUpdate)
-    ? "Updating"
-    : "Installing";
-        BusyLabel = mode;
+        BusyLabel = InstallState == GameInstallState.NeedsUpdate
+            ? "Updating"
+            : "Installing";
         CatalogStatusText = BusyLabel;
         CatalogStatusKind = InstallState == GameInstallState.NeedsUpdate
             ? GameStatusKind.Warning
@@ -624,12 +623,9 @@ public sealed class GameViewModel : VmBase
 
         On(nameof(PrimaryDisplayText));
 
-        const int maxAttempts = 5; // 1 initial + 4 retries
-        const int retryCountdownSeconds = 5;
-
         try
         {
-            for (int attempt = 1; attempt <= maxAttempts; attempt++)
+            for (int attempt = 1; attempt <= MaxOperationAttempts; attempt++)
             {
                 try
                 {
@@ -667,18 +663,18 @@ public sealed class GameViewModel : VmBase
                     if (IsPaused)
                         return;
 
-                    if (attempt == maxAttempts)
+                    if (attempt == MaxOperationAttempts)
                         break;
 
                     // Keep progress bar exactly where it stopped.
                     TotalPercent = Math.Clamp(TotalPercent, 0, 99);
 
-                    Status = $"Network hiccup. Retry {attempt}/{maxAttempts - 1}...";
+                    Status = $"Network hiccup. Retry {attempt}/{MaxOperationAttempts - 1}...";
 
                     IsRetrying = true;
                     PrimaryIsHollow = true;
                     PrimaryIsEnabled = true;
-                    for (int s = retryCountdownSeconds; s >= 1; s--)
+                    for (int s = RetryCountdownSeconds; s >= 1; s--)
                     {
                         if (IsPaused)
                             return;
@@ -695,10 +691,9 @@ public sealed class GameViewModel : VmBase
                     if (InstallState == GameInstallState.Ready)
                         return;
 
-                    mode = (InstallState == GameInstallState.NeedsUpdate)
+                    BusyLabel = InstallState == GameInstallState.NeedsUpdate
                         ? "Updating"
                         : "Installing";
-                    BusyLabel = mode;
                     CatalogStatusText = BusyLabel;
                     CatalogStatusKind = InstallState == GameInstallState.NeedsUpdate
                         ? GameStatusKind.Warning
