@@ -18,7 +18,7 @@ namespace FendeLin.Launcher.ViewModels;
 
 public sealed class ShellViewModel : VmBase, IDisposable
 {
-    // ---------------- Fields (ALL declared in ONE place) ----------------
+    // ---------------- Fields ----------------
     private readonly CatalogService _catalog;
     private readonly ManifestService _manifest;
     private readonly HomeViewModel _homeVm;
@@ -194,7 +194,7 @@ public sealed class ShellViewModel : VmBase, IDisposable
         }
     }
 
-    // ---------------- Core integration: create/return per-game VM ----------------
+    // ---------------- Create/return per-game VM ----------------
     private GameViewModel GetOrCreateGameVm(GameEntry g)
     {
         if (_vmById.TryGetValue(g.Id, out var existing))
@@ -240,7 +240,7 @@ public sealed class ShellViewModel : VmBase, IDisposable
         item.CanDelete = ComputeCanDelete(item, vm.IsBusy);
     }
 
-    // ---------------- Sidebar status (Core integration) ----------------
+    // ---------------- Sidebar status ----------------
     private bool ComputeCanDelete(GameItemVm item, bool isBusy)
     {
         if (isBusy) return false;
