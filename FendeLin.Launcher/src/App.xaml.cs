@@ -87,7 +87,7 @@ public partial class App : Application
         try
         {
             InstallPaths.EnsureStorageAndMigrate();
-            using (var http = new System.Net.Http.HttpClient
+            using (var http = new HttpClient
             {
                 Timeout = TimeSpan.FromSeconds(LauncherSettings.HttpTimeoutSeconds)
             })

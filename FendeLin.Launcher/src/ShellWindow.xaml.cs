@@ -17,7 +17,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Forms;
 
-using FormsApplication = System.Windows.Forms.Application;
 using FormsContextMenuStrip = System.Windows.Forms.ContextMenuStrip;
 
 namespace FendeLin.Launcher;
@@ -128,7 +127,7 @@ public partial class ShellWindow : Window
     private void Max_Click(object sender, RoutedEventArgs e) => ToggleMax();
     private void Close_Click(object sender, RoutedEventArgs e) => Close();
 
-    private System.Windows.Forms.ContextMenuStrip BuildTrayMenu()
+    private FormsContextMenuStrip BuildTrayMenu()
     {
         var menu = new FormsContextMenuStrip();
 

@@ -23,7 +23,7 @@ namespace FendeLin.Launcher.ViewModels
             set { _newsText = value; On(nameof(NewsText)); }
         }
 
-        public async Task LoadNewsAsync(System.Threading.CancellationToken ct)
+        public async Task LoadNewsAsync(CancellationToken ct)
         {
             if (string.IsNullOrWhiteSpace(NewsUrl))
             {
@@ -33,8 +33,7 @@ namespace FendeLin.Launcher.ViewModels
 
             try
             {
-                var text = await _http.GetStringAsync(NewsUrl, ct);
-                NewsText = text;
+                NewsText = await _http.GetStringAsync(NewsUrl, ct);
             }
             catch (Exception ex)
             {
